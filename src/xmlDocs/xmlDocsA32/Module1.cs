@@ -32,16 +32,61 @@ internal partial class Module1
 	internal static uint __exit_list_size_app_domain;
 
 	[FixedAddressValueType]
-	internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+	internal static unsafe void* __onexitbegin_app_domain;
 
 	[FixedAddressValueType]
-	internal static unsafe delegate*<void>* __onexitend_app_domain;
+	internal static unsafe void* __onexitend_app_domain;
 
 	[FixedAddressValueType]
 	internal static unsafe void* lockHandle;
 
 	[FixedAddressValueType]
 	internal static int lockRefCount;
+
+	[FixedAddressValueType]
+	internal static uint __native_dllmain_reason = uint.MaxValue;
+
+	[FixedAddressValueType]
+	internal static uint __native_vcclrit_reason = uint.MaxValue;
+
+	[FixedAddressValueType]
+	internal static bool processStarted;
+
+	[FixedAddressValueType]
+	internal static bool nativeStarted;
+
+	[FixedAddressValueType]
+	internal static bool needsCrtExit;
+
+	[FixedAddressValueType]
+	internal static __enative_startup_state __native_startup_state;
+
+	[FixedAddressValueType]
+	internal static int moduleRefCount;
+
+	[FixedAddressValueType]
+	internal static uint exitListSize;
+
+	[FixedAddressValueType]
+	internal static unsafe void* onExitBegin;
+
+	[FixedAddressValueType]
+	internal static unsafe void* onExitEnd;
+
+	[DebuggerStepThrough]
+	unsafe static Module1()
+	{
+		LanguageSupport languageSupport;
+		Construct(&languageSupport);
+		try
+		{
+			Initialize(&languageSupport);
+		}
+		finally
+		{
+			Destroy(&languageSupport);
+		}
+	}
 
 	[MethodImpl(MethodImplOptions.Unmanaged  | MethodImplOptions.PreserveSig)]
 	public static extern unsafe void* _getFiberPtrId();
@@ -176,7 +221,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsModuleReady()
 	{
-		return moduleReady;
+		return isInitialized;
 	}
 
 	internal static void ResetDomainInitialized()
@@ -224,7 +269,8 @@ internal partial class Module1
 	internal unsafe static void RegisterUnload(LanguageSupport* s)
 	{
 		GCHandleSetTarget((GCHandle *)s, "The C++ module failed to load during registration for the unload events.\n");
-		std_non_rtti_object_dtor(new EventHandler(OnDomainUnload));
+		AppDomain.CurrentDomain.DomainUnload += new EventHandler(OnDomainUnload);
+		AppDomain.CurrentDomain.ProcessExit += new EventHandler(OnDomainUnload);
 	}
 
 	internal static void RunAppExitCallbacks()
@@ -488,6 +534,114 @@ internal partial class Module1
 	}
 
 	[DebuggerStepThrough]
+	internal unsafe static void InitializeModule(LanguageSupport* s)
+	{
+		moduleInitState = Progress.State.CLRCEE_STARTED;
+		LoadDefaultDomain(s);
+		GCHandleSetTarget((GCHandle *)s, "The C++ module failed to load during appdomain initialization.\n");
+		domainInitState = Progress.State.CLRCEE_STARTED;
+		_initatexit_app_domain();
+		domainInitialized = 1;
+		domainInitState = Progress.State.CLRCEE_INITIALIZED;
+		RegisterUnload(s);
+		moduleInitState = Progress.State.CLRCEE_INITIALIZED;
+		isInitialized = true;
+	}
+
+	[DebuggerStepThrough]
+	internal static void InitializeDefaultDomain()
+	{
+		if (NeedsInitialization())
+		{
+			if (NeedsNativeInit())
+			{
+				nativeInitState = Progress.State.CLRCEE_STARTED;
+				__native_startup_state = __enative_startup_state.__initialized;
+				nativeStarted = true;
+				needsCrtExit = true;
+				nativeInitState = Progress.State.CLRCEE_INITIALIZED;
+			}
+			if (NeedsProcessInit())
+			{
+				processInitState = Progress.State.CLRCEE_STARTED;
+				_initatexit_m();
+				processStarted = true;
+				processInitState = Progress.State.CLRCEE_INITIALIZED;
+			}
+		}
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool NeedsProcessInit()
+	{
+		return processInitState == Progress.State.CLRCEE_NOT_INITIALIZED;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool NeedsNativeInit()
+	{
+		return nativeInitState == Progress.State.CLRCEE_NOT_INITIALIZED;
+	}
+
+	internal unsafe static void _app_exit_callback()
+	{
+		FreeExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain, ref __exit_list_size_app_domain);
+	}
+
+	internal unsafe static void _exit_callback()
+	{
+		FreeExitList(ref onExitBegin, ref onExitEnd, ref exitListSize);
+	}
+
+	internal unsafe static void FreeExitList(ref void* begin, ref void* end, ref uint size)
+	{
+		if (begin != null)
+		{
+			Marshal.FreeHGlobal(new IntPtr(_decode_pointer(begin)));
+			begin = null;
+			end = null;
+			size = 0;
+			ReleaseLockRef();
+		}
+	}
+
+	internal unsafe static void ReleaseModule()
+	{
+		if (processStarted || nativeStarted)
+		{
+			DomainExitCallback(null);
+		}
+	}
+
+	[DebuggerStepThrough]
+	internal static object GetLock()
+	{
+		ValueType handle = GetLockHandle();
+		return handle == null ? null : ((GCHandle)handle).Target;
+	}
+
+	[DebuggerStepThrough]
+	internal unsafe static void SetLock(object value)
+	{
+		if (lockHandle == null)
+		{
+			lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
+		}
+		else
+		{
+			GCHandle handle = (GCHandle)GetLockHandle();
+			handle.Target = value;
+		}
+	}
+
+	[DebuggerStepThrough]
+	internal unsafe static void ReleaseLock()
+	{
+		((GCHandle)GetLockHandle()).Free();
+		lockHandle = null;
+	}
+
+	[DebuggerStepThrough]
 	internal static ModuleHandle GetThisModuleHandle()
 	{
 		return typeof(ThisModule).Module.ModuleHandle;
@@ -626,6 +780,43 @@ internal partial class Module1
 		if (ExcelHandle.Create != 0) return CloseExcelFileWrite();
 		return CloseExcelFileRead();
 	}
+
+	internal static int CloseExcelFileWrite()
+	{
+		if (ExcelHandle.columndatastart) ExcelHandle.streamWorksheet.Write("</row>");
+		ExcelHandle.streamWorksheet.Write(ExcelHandle.sheetdatastart ? "</sheetData>" : "<sheetData/>");
+		ExcelHandle.streamWorksheet.Write("</worksheet>");
+		ExcelHandle.streamWorksheet.Close();
+
+		if ((ExcelHandle.doc != null) && (ExcelHandle.documentPart != null))
+		{
+			using (System.IO.Stream stream = ExcelHandle.documentPart.GetStream(System.IO.FileMode.Create, System.IO.FileAccess.Write))
+			{
+				ExcelHandle.doc.Save(stream);
+			}
+		}
+
+		return CloseExcelFileRead();
+	}
+
+	internal static int CloseExcelFileRead()
+	{
+		if (ExcelHandle.xlPackage == null) return 0;
+
+		ExcelHandle.xlPackage.Close();
+		ExcelHandle.xlPackage = null;
+		ExcelHandle.Create = 0;
+		ExcelHandle.nsManager = null;
+		ExcelHandle.documentPart = null;
+		ExcelHandle.documentUri = null;
+		ExcelHandle.doc = null;
+		ExcelHandle.nt = null;
+		ExcelHandle.row = -1;
+		ExcelHandle.sheetdatastart = false;
+		ExcelHandle.columndatastart = false;
+		ExcelHandle.streamWorksheet = null;
+		return 1;
+	}
 	
 	internal static int GetLibVersion()
 	{
@@ -658,4 +849,33 @@ internal class ExcelHandle
 	public static bool columndatastart = false;
 	
 	public static System.IO.StreamWriter streamWorksheet = null;
+}
+
+internal class Progress
+{
+	internal enum State
+	{
+		CLRCEE_NOT_INITIALIZED,
+		CLRCEE_STARTED,
+		CLRCEE_INITIALIZED
+	}
+}
+
+internal struct LanguageSupport
+{
+	internal int gcHandle; // the GCHandle's value, kept as an int at this address
+}
+
+internal enum __enative_startup_state
+{
+	__uninitialized,
+	__initialized
+}
+
+internal class ThisModule
+{
+}
+
+internal struct _EXCEPTION_POINTERS
+{
 }
