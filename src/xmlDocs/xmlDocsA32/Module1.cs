@@ -676,11 +676,11 @@ internal partial class Module1
 		{
 			if (i < strsz)
 			{
-				*(char*)((i * 2) + (int)str) = sChars[j];
+				*(char*)((i * 2) + (long)str) = sChars[j];
 				i = i + 1;
 			}
 		}
-		*(ushort*)((i * 2) + (int)str) = (ushort)0;
+		*(ushort*)((i * 2) + (long)str) = (ushort)0;
 	}
 	
 	
