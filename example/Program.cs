@@ -26,7 +26,7 @@ internal static class Program
 		}
 
 		char* line = stackalloc char[64];
-		Module1.stringtochar("Cell " + args[0] + " read by xmlDocsA32", line, 63);
+		Module1.stringtochar("Cell " + args[0] + " read by xmlDocsA32", line, 64);
 		Module1.alert(line);
 	}
 }

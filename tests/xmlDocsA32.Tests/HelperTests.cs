@@ -8,9 +8,11 @@ public class HelperTests
 	[Fact]
 	public unsafe void CopiesStringIntoCharBuffer()
 	{
-		char* buffer = stackalloc char[16];
+		char* buffer = stackalloc char[6];
+		buffer[5] = 'x';
 		Module1.stringtochar("worksheet", buffer, 5);
-		Assert.Equal("works", new string(buffer));
+		Assert.Equal("work", new string(buffer));
+		Assert.Equal('x', buffer[5]);
 	}
 
 	[Fact]

@@ -674,7 +674,7 @@ internal partial class Module1
 		*(ushort*)str = (ushort)0;
 		for (int j = 0; j < sChars.Length; j++)
 		{
-			if (i < strsz)
+			if (i < strsz - 1)
 			{
 				*(char*)((i * 2) + (long)str) = sChars[j];
 				i = i + 1;
