@@ -175,13 +175,13 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsProcessAttach()
 	{
-		return (byte)((__native_dllmain_reason == 1) ? 1 : 0) != 0;
+		return __native_dllmain_reason == 1;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsProcessDetach()
 	{
-		return (byte)((__native_dllmain_reason == 0) ? 1 : 0) != 0;
+		return __native_dllmain_reason == 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -208,7 +208,7 @@ internal partial class Module1
 
 	internal unsafe static int KeepAliveCallback(void* cookie)
 	{
-		GC.KeepAlive((object)int.MaxValue);
+		GC.KeepAlive(int.MaxValue);
 		return 0;
 	}
 
@@ -300,7 +300,7 @@ internal partial class Module1
 		{
 			bool flag = Interlocked.Decrement(ref moduleRefCount) == 0;
 			_app_exit_callback();
-			if ((byte)(flag ? 1 : 0) != 0)
+			if (flag)
 			{
 				ReleaseModule();
 			}
@@ -406,7 +406,7 @@ internal partial class Module1
 		if (lockHandle != null)
 		{
 			IntPtr val = new IntPtr(lockHandle);
-			return (ValueType)GCHandle.FromIntPtr(val);
+			return GCHandle.FromIntPtr(val);
 		}
 		return null;
 	}
@@ -507,12 +507,11 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_m()
 	{
-		bool flag = true;
 		int num = 0;
-		if (AcquireLock() == flag)
+		if (AcquireLock())
 		{
 			IntPtr ptr = Marshal.AllocHGlobal(128);
-			onExitBegin = (delegate*<void>*)_encode_pointer(ptr.ToPointer());
+			onExitBegin = _encode_pointer(ptr.ToPointer());
 			onExitEnd = onExitBegin;
 			exitListSize = 32u;
 			num = 1;
@@ -526,7 +525,7 @@ internal partial class Module1
 		if (AcquireLock())
 		{
 			IntPtr ptr = Marshal.AllocHGlobal(128);
-			__onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(ptr.ToPointer());
+			__onexitbegin_app_domain = _encode_pointer(ptr.ToPointer());
 			__onexitend_app_domain = __onexitbegin_app_domain;
 			__exit_list_size_app_domain = 32u;
 		}
@@ -671,7 +670,7 @@ internal partial class Module1
 		int i;
 		char[] sChars = s.ToCharArray();
 		i = 0;
-		*(ushort*)str = (ushort)0;
+		*(ushort*)str = 0;
 		for (int j = 0; j < sChars.Length; j++)
 		{
 			if (i < strsz - 1)
@@ -680,7 +679,7 @@ internal partial class Module1
 				i = i + 1;
 			}
 		}
-		*(ushort*)((i * 2) + (long)str) = (ushort)0;
+		*(ushort*)((i * 2) + (long)str) = 0;
 	}
 	
 	
