@@ -298,9 +298,9 @@ internal partial class Module1
 	{
 		if (domainInitialized != 0 && Interlocked.Exchange(ref exitCalled, 1) == 0)
 		{
-			bool flag = Interlocked.Decrement(ref moduleRefCount) == 0;
+			bool lastModuleRef = Interlocked.Decrement(ref moduleRefCount) == 0;
 			_app_exit_callback();
-			if (flag)
+			if (lastModuleRef)
 			{
 				ReleaseModule();
 			}
@@ -313,9 +313,9 @@ internal partial class Module1
 	{
 		try
 		{
-			bool flag = Interlocked.Decrement(ref moduleRefCount) == 0;
+			bool lastModuleRef = Interlocked.Decrement(ref moduleRefCount) == 0;
 			RunAppExitCallbacks();
-			if (flag)
+			if (lastModuleRef)
 			{
 				ReleaseModule();
 			}
@@ -330,7 +330,7 @@ internal partial class Module1
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	internal unsafe static void Initialize(LanguageSupport* s)
 	{
-		bool flag = false;
+		bool moduleRefAdded = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
@@ -342,13 +342,13 @@ internal partial class Module1
 			finally
 			{
 				Interlocked.Increment(ref moduleRefCount);
-				flag = true;
+				moduleRefAdded = true;
 			}
 			InitializeModule(s);
 		}
 		catch (Exception ex)
 		{
-			if (flag)
+			if (moduleRefAdded)
 			{
 				CleanupAfterFailure(s, ex);
 			}
@@ -379,8 +379,8 @@ internal partial class Module1
 	internal unsafe static void GCHandleFree(GCHandle* s)
 	{
 		IntPtr ptr = new IntPtr(*(int*)s);
-		GCHandle val = (GCHandle)ptr;
-		val.Free();
+		GCHandle handle = (GCHandle)ptr;
+		handle.Free();
 		*(int*)s = 0;
 	}
 
@@ -388,16 +388,16 @@ internal partial class Module1
 	internal unsafe static GCHandle* GCHandleSetTarget(GCHandle* s, string target)
 	{
 		IntPtr ptr = new IntPtr(*(int*)s);
-		GCHandle val = (GCHandle)ptr;
-		val.Target = target;
+		GCHandle handle = (GCHandle)ptr;
+		handle.Target = target;
 		return s;
 	}
 
 	internal unsafe static string GCHandleGetTarget(GCHandle* s)
 	{
 		IntPtr ptr = new IntPtr(*(int*)s);
-		GCHandle val = (GCHandle)ptr;
-		return (string)val.Target;
+		GCHandle handle = (GCHandle)ptr;
+		return (string)handle.Target;
 	}
 
 	[DebuggerStepThrough]
@@ -405,8 +405,8 @@ internal partial class Module1
 	{
 		if (lockHandle != null)
 		{
-			IntPtr val = new IntPtr(lockHandle);
-			return GCHandle.FromIntPtr(val);
+			IntPtr ptr = new IntPtr(lockHandle);
+			return GCHandle.FromIntPtr(ptr);
 		}
 		return null;
 	}
@@ -507,16 +507,16 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_m()
 	{
-		int num = 0;
+		int result = 0;
 		if (AcquireLock())
 		{
 			IntPtr ptr = Marshal.AllocHGlobal(128);
 			onExitBegin = _encode_pointer(ptr.ToPointer());
 			onExitEnd = onExitBegin;
 			exitListSize = 32u;
-			num = 1;
+			result = 1;
 		}
-		return num;
+		return result;
 	}
 
 	[DebuggerStepThrough]
