@@ -116,7 +116,7 @@ internal partial class Module1
 
 	[DllImport("__CxxFrameHandler3", EntryPoint="?_handle_failed_cast@@YAXPBDPAUphysical_address@@1@Z", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	public static extern void std_exception(Exception innerException, Exception nestedException);
+	public static extern void handle_nested_issue(Exception innerException, Exception nestedException);
 
 	[DllImport("__CxxFrameHandler3", EntryPoint="??1__non_rtti_object@std@@UAE@XZ", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -322,7 +322,7 @@ internal partial class Module1
 		}
 		catch (Exception ex)
 		{
-			std_exception(innerException, ex);
+			handle_nested_issue(innerException, ex);
 		}
 	}
 
